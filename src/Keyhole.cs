@@ -423,6 +423,20 @@ static partial class Keyhole
     if (file == null) WallVisionMod.Note("dump " + name + " failed (UnderRailWorks.log says why)");
   }
 
+  /// <summary>Where a target's keyhole is worked out: the part of the screen its round covers, cut to the screen.</summary>
+  /// <param name="round">The square on screen, in pixels, that the hole's round is drawn over.</param>
+  static Rectangle Circle(Target t, out Rectangle round)
+  {
+    Rectangle body = Interface.ToPixels(t.Body);
+    // About the character's height across at a keyhole size of 100 %, and never wider than
+    // MaxRadius allows.
+    int radius = Math.Min(MaxRadius, body.Height * CoveredSettings.KeyholeSize / 200);
+    Point middle = body.Center;
+    round = new Rectangle(middle.X - radius, middle.Y - radius, 2 * radius, 2 * radius);
+    // A target off screen gets an empty rectangle, and so no hole.
+    return Rectangle.Intersect(round, ScreenRect);
+  }
+
   /// <summary>Cuts the keyholes out of the front's picture, leaves what is behind drawn in them, and says what went in getting there.</summary>
   static void CutHoles()
   {

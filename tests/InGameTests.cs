@@ -1,0 +1,66 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
+using Xunit;
+
+// The game run here, frame by frame, for what a run of the start can't show: the scene changing
+// while it runs, the frame after a save screenshot, and the pictures the mod holds.
+[Collection("in the game")]
+public class InGameTests {
+  static readonly Color Wall = new Color(0x80, 0x80, 0x80);
+
+  // How much bluer than the wall the player's covered middle is: 108 with the hole fully open.
+  static int Seen(Picture frame) { return frame[100, 150].B - frame[100, 150].R; }
+
+  [Fact]
+  public void HoleFadesInAndOutAgainWithinAFewFrames() {
+    using (InGame game = new InGame(Scenes.Example(), null)) {
+      game.Game.Tick();
+      Assert.InRange(Seen(game.Frame()), 0, 70);
+      game.Run(1.5);
+      Assert.InRange(Seen(game.Frame()), 95, 120);
+      // The wall moves off the player but stays in the hole: cut still, fading, for a moment only.
+      game.Game.Scene.Layers.Find(s => s.Id == "wall").Bounds.X = -31;
+      game.Game.Tick();
+      Assert.InRange((int)game.Frame()[70, 160].R, 80, 120);
+      game.Run(0.5);
+      Assert.True(Picture.Near(game.Frame()[70, 160], Wall));
+    }
+  }
+
+  [Fact]
+  public void SaveScreenshotIsPlainAndKeepsWhatWasFoundCovered() {
+    using (InGame game = new InGame(Scenes.Example(), null)) {
+      game.Run(1);
+      game.Game.SaveScreenshot("shot.png");
+      Assert.True(Picture.Near(new Picture("shot.png")[100, 150], Wall));
+      game.Game.Tick();
+      Assert.InRange(Seen(game.Frame()), 95, 120);
+    }
+  }
+
+  [Fact]
+  public void PicturesAreLetGoWhileOffAndOnUnload() {
+    using (InGame game = new InGame(Scenes.Example(), "{}")) {
+      game.Run(0.5);
+      Assert.NotEmpty(Held(game.Mod, typeof(RenderTarget2D)));
+      File.WriteAllText("WallVision.json", "{\"ShowCovered\": false}");
+      game.Run(0.1);
+      Assert.Empty(Held(game.Mod, typeof(RenderTarget2D)));
+      game.Game.Dispose();
+      Assert.Empty(Held(game.Mod, typeof(Texture)));
+    }
+  }
+
+  // The pictures of a kind in the mod's static fields.
+  static List<object> Held(Assembly mod, Type kind) {
+    List<object> held = new List<object>();
+    foreach (Type type in mod.GetTypes())
+      foreach (FieldInfo field in type.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
+        if (kind.IsAssignableFrom(field.FieldType) && field.GetValue(null) != null) held.Add(field.GetValue(null));
+    return held;
+  }
+}

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using Microsoft.Xna.Framework;
@@ -7,7 +8,8 @@ using Microsoft.Xna.Framework.Graphics;
 using Xunit;
 
 // The game run here, frame by frame, for what a run of the start can't show: the scene changing
-// while it runs, the frame after a save screenshot, and the pictures the mod holds.
+// while it runs, the bands' drift, the frame after a save screenshot, and the pictures the mod
+// holds.
 [Collection("in the game")]
 public class InGameTests {
   static readonly Color Wall = new Color(0x80, 0x80, 0x80);
@@ -39,6 +41,20 @@ public class InGameTests {
       Assert.True(Picture.Near(new Picture("shot.png")[100, 150], Wall));
       game.Game.Tick();
       Assert.InRange(Seen(game.Frame()), 95, 120);
+    }
+  }
+
+  [Fact]
+  public void LineBandsDriftDownward() {
+    using (InGame game = new InGame(Scenes.Example(), "{\"ShowCoveredHostile\": \"Lines\", \"ShowCoveredTransparency\": 0}")) {
+      game.Run(0.2);
+      game.Frame();
+      game.Game.Tick();
+      Stopwatch since = Stopwatch.StartNew();
+      int before = EffectTests.Phase(EffectTests.RedRows(game.Frame()));
+      // Six pixels a second: a quarter of a second later they are a pixel or two lower.
+      while (since.Elapsed.TotalSeconds < 0.25) game.Game.Tick();
+      Assert.InRange((EffectTests.Phase(EffectTests.RedRows(game.Frame())) - before + 6) % 6, 1, 2);
     }
   }
 

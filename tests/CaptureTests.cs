@@ -1,0 +1,60 @@
+using System.Diagnostics;
+using System.IO;
+using System.Text.Json.Nodes;
+using System.Threading;
+using Microsoft.Xna.Framework;
+using Xunit;
+
+// Jobs 11 to 13: save screenshots, debugging and a failure.
+public class CaptureTests {
+  static readonly Color Wall = new Color(0x80, 0x80, 0x80);
+
+  [Fact]
+  public void SaveScreenshotShowsThePlainScene() {
+    Start start = Start.Run(Scenes.Example(), "{}", "1 --save-screenshot shot.png");
+    Assert.False(Picture.Near(start.Frame[100, 150], Wall));
+    Assert.True(OptionTests.HostileDrawn(start.Frame));
+    Picture shot = new Picture(Path.Combine(start.Folder, "shot.png"));
+    Assert.True(Picture.Near(shot[100, 150], Wall));
+    Assert.False(OptionTests.HostileDrawn(shot));
+  }
+
+  [Fact]
+  public void DebugLevelsLogMeasureAndSavePictures() {
+    JsonObject scene = Scenes.Example();
+    JsonArray layers = scene["layers"].AsArray();
+    layers.Add(new JsonObject { ["id"] = "glow", ["bounds"] = new JsonArray(10, 10, 8, 8), ["shader"] = "Glow" });
+    // A marker in the hole, which is not scenery, is kept.
+    layers.Add(new JsonObject { ["id"] = "marker", ["bounds"] = new JsonArray(45, 70, 6, 6) });
+    Start start = new Start(scene, "{\"KeyholeDebug\": 1}");
+    Process run = start.Begin("33 --trace");
+    while (!run.StandardOutput.ReadLine().Contains("ready")) { }
+    string dumps = Path.Combine(start.Folder, "UnderRailWorks", "drawdumps");
+    // Level 1 saves no keyhole pictures, even after 30 s; level 2 does, once.
+    Thread.Sleep(31000);
+    Assert.Empty(Directory.GetFiles(dumps, "WallVision-keyhole-*"));
+    File.WriteAllText(Path.Combine(start.Folder, "WallVision.json"), "{\"KeyholeDebug\": 2}");
+    run.StandardOutput.ReadToEnd();
+    start.End(run);
+    Assert.Equal(4, Directory.GetFiles(dumps, "WallVision-keyhole-*").Length);
+    Assert.True(File.Exists(Path.Combine(dumps, "WallVision-fillmask-mask.png")));
+    Assert.True(File.Exists(Path.Combine(dumps, "WallVision-fillmask-world.png")));
+    string log = start.Log;
+    Assert.Single(log.Split('\n'), line => line.Contains("fillmask: area"));
+    Assert.Contains("keyhole layer", log);
+    Assert.Contains("shader pass: \"Glow\" x1", log);
+    Assert.Contains(" CUT (standing scenery, after the target)", log);
+    Assert.Contains(" kept (kind 3, after the target)", log);
+  }
+
+  [Fact]
+  public void FailureIsLoggedOnceAndTurnsEverythingOff() {
+    // Drawing the hostile's outline fails: its body has nothing to draw.
+    JsonObject scene = Scenes.Example();
+    scene["layers"][4]["drawable"] = false;
+    Start start = Start.Run(scene, "{\"ShowCoveredHostile\": \"Outline\"}");
+    Assert.Single(start.Log.Split('\n'), line => line.Contains("drawing failed, turned off until the game restarts"));
+    Assert.True(Picture.Near(start.Frame[100, 150], Wall));
+    Assert.True(Picture.Near(start.Frame[500, 195], new Color(0x80, 0x60, 0x40)));
+  }
+}

@@ -47,6 +47,18 @@ public class KeyholeTests {
     Assert.True(both[134, 152].R > both[134, 152].G + 100, both[134, 152].ToString());
   }
 
+  [Fact]
+  public void FloorAndTileExtrasDrawnNearTheHoleShowInIt() {
+    JsonObject scene = Scenes.Example();
+    Scenes.Layer(scene, "body")["bounds"] = new JsonArray(44, 60, 12, 40);
+    Scenes.Layer(scene, "floor")["bounds"] = new JsonArray(30, 85, 60, 20);
+    scene["layers"][2]["extras"][0]["bounds"] = new JsonArray(57, 82, 4, 8);
+    Picture frame = Start.Run(scene, "{}").Frame;
+    // Beside the player, under the wall: the floor, then the rug on it.
+    Assert.InRange(frame[82, 175].R - frame[82, 175].B, 30, 60);
+    Assert.InRange((int)frame[118, 172].R, 140, 165);
+  }
+
   static JsonObject Rect(string owner, string id, int x, int y, int w, int h, string color) {
     return new JsonObject { ["owner"] = owner, ["id"] = id, ["bounds"] = new JsonArray(x, y, w, h),
       ["color"] = color, ["map"] = new JsonArray(3, 6) };

@@ -2,20 +2,18 @@ using System.Diagnostics;
 using System.IO;
 using System.Text.Json.Nodes;
 using System.Threading;
-using Microsoft.Xna.Framework;
 using Xunit;
 
 // Jobs 11 to 13: save screenshots, debugging and a failure.
 public class CaptureTests {
-  static readonly Color Wall = new Color(0x80, 0x80, 0x80);
-
   [Fact]
   public void SaveScreenshotShowsThePlainScene() {
     Start start = Start.Run(Scenes.Example(), "{}", "1 --save-screenshot shot.png");
-    Assert.False(Picture.Near(start.Frame[100, 150], Wall));
-    Assert.True(OptionTests.HostileDrawn(start.Frame));
+    Picture frame = start.Frame;
+    Assert.False(Picture.Near(frame[100, 150], Scenes.Wall));
+    Assert.True(OptionTests.HostileDrawn(frame));
     Picture shot = new Picture(Path.Combine(start.Folder, "shot.png"));
-    Assert.True(Picture.Near(shot[100, 150], Wall));
+    Assert.True(Picture.Near(shot[100, 150], Scenes.Wall));
     Assert.False(OptionTests.HostileDrawn(shot));
   }
 
@@ -54,7 +52,8 @@ public class CaptureTests {
     scene["layers"][4]["drawable"] = false;
     Start start = Start.Run(scene, "{\"ShowCoveredHostile\": \"Outline\"}");
     Assert.Single(start.Log.Split('\n'), line => line.Contains("drawing failed, turned off until the game restarts"));
-    Assert.True(Picture.Near(start.Frame[100, 150], Wall));
-    Assert.True(Picture.Near(start.Frame[500, 195], new Color(0x80, 0x60, 0x40)));
+    Picture frame = start.Frame;
+    Assert.True(Picture.Near(frame[100, 150], Scenes.Wall));
+    Assert.True(Picture.Near(frame[500, 195], Scenes.Crate));
   }
 }

@@ -7,7 +7,6 @@ using Xunit;
 // hostile's middle is covered by the pillar, Mira's feet by the crate.
 public class EffectTests {
   static readonly Color Red = new Color(0xff, 0x30, 0x30), Yellow = new Color(0xff, 0xd0, 0x40);
-  static readonly Color Pillar = new Color(0x90, 0x90, 0x90), Crate = new Color(0x80, 0x60, 0x40);
 
   static Picture Run(JsonObject scene, string effect, string more = "") {
     return Start.Run(scene, "{\"ShowCoveredHostile\": \"" + effect + "\", \"ShowCoveredOther\": \"" + effect
@@ -19,7 +18,7 @@ public class EffectTests {
     List<int> rows = new List<int>();
     for (int y = 122; y < 182; y++) {
       if (Picture.Near(frame[324, y], Red)) rows.Add(y);
-      else Assert.True(Picture.Near(frame[324, y], Pillar));
+      else Assert.True(Picture.Near(frame[324, y], Scenes.Pillar));
     }
     return rows;
   }
@@ -32,7 +31,7 @@ public class EffectTests {
     // The uncovered part and a character in the open are as the game drew them.
     Assert.True(Picture.Near(frame[304, 150], new Color(0xc0, 0x80, 0x40)));
     Assert.True(Picture.Near(frame[576, 290], new Color(0x30, 0xa0, 0x30)));
-    Assert.True(Picture.Near(Run(Scenes.Example(), "Fill", ", \"ShowCoveredTransparency\": 100")[324, 150], Pillar));
+    Assert.True(Picture.Near(Run(Scenes.Example(), "Fill", ", \"ShowCoveredTransparency\": 100")[324, 150], Scenes.Pillar));
   }
 
   [Fact]
@@ -53,8 +52,8 @@ public class EffectTests {
     Picture frame = Run(Scenes.Example(), "Dither");
     Assert.True(Picture.Near(frame[320, 128], Red));
     Assert.True(Picture.Near(frame[324, 132], Red));
-    Assert.True(Picture.Near(frame[322, 128], Pillar));
-    Assert.True(Picture.Near(frame[320, 132], Pillar));
+    Assert.True(Picture.Near(frame[322, 128], Scenes.Pillar));
+    Assert.True(Picture.Near(frame[320, 132], Scenes.Pillar));
   }
 
   [Fact]
@@ -64,10 +63,10 @@ public class EffectTests {
     scene["layers"].AsArray().Add(new JsonObject { ["id"] = "post", ["bounds"] = new JsonArray(260, 70, 6, 20), ["color"] = "#909090" });
     Picture frame = Run(scene, "Outline");
     Assert.True(Picture.Near(frame[324, 119], Red));
-    Assert.True(Picture.Near(frame[324, 150], Pillar));
+    Assert.True(Picture.Near(frame[324, 150], Scenes.Pillar));
     Assert.True(Picture.Near(frame[521, 150], Yellow));
     scene["characters"]["Rat"]["outlineShown"] = false;
-    Assert.True(Picture.Near(Run(scene, "Outline")[324, 119], Pillar));
+    Assert.True(Picture.Near(Run(scene, "Outline")[324, 119], Scenes.Pillar));
   }
 
   [Fact]

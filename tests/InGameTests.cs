@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
-using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Xunit;
 
@@ -12,8 +11,6 @@ using Xunit;
 // holds.
 [Collection("in the game")]
 public class InGameTests {
-  static readonly Color Wall = new Color(0x80, 0x80, 0x80);
-
   // How much bluer than the wall the player's covered middle is: 108 with the hole fully open.
   static int Seen(Picture frame) { return frame[100, 150].B - frame[100, 150].R; }
 
@@ -29,7 +26,7 @@ public class InGameTests {
       game.Game.Tick();
       Assert.InRange((int)game.Frame()[70, 160].R, 80, 120);
       game.Run(0.5);
-      Assert.True(Picture.Near(game.Frame()[70, 160], Wall));
+      Assert.True(Picture.Near(game.Frame()[70, 160], Scenes.Wall));
     }
   }
 
@@ -38,7 +35,7 @@ public class InGameTests {
     using (InGame game = new InGame(Scenes.Example(), null)) {
       game.Run(1);
       game.Game.SaveScreenshot("shot.png");
-      Assert.True(Picture.Near(new Picture("shot.png")[100, 150], Wall));
+      Assert.True(Picture.Near(new Picture("shot.png")[100, 150], Scenes.Wall));
       game.Game.Tick();
       Assert.InRange(Seen(game.Frame()), 95, 120);
     }

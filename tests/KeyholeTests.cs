@@ -4,8 +4,6 @@ using Xunit;
 
 // Jobs 2 and 7: the keyhole, and the rules it rests on.
 public class KeyholeTests {
-  static readonly Color Wall = new Color(0x80, 0x80, 0x80);
-
   // Bluer than the wall: the player shows through it.
   static bool SeesPlayer(Color c) { return c.B > c.R + 60; }
 
@@ -14,10 +12,10 @@ public class KeyholeTests {
     Picture hole = Start.Run(Scenes.Example(), "{}").Frame;
     Picture plain = Start.Run(Scenes.Example(), "{\"ShowCoveredPlayer\": \"Off\"}").Frame;
     Assert.True(SeesPlayer(hole[100, 150]), hole[100, 150].ToString());
-    Assert.True(Picture.Near(plain[100, 150], Wall));
+    Assert.True(Picture.Near(plain[100, 150], Scenes.Wall));
     // The see-through at the centre follows Keyhole transparency.
     Assert.True(Picture.Near(Start.Run(Scenes.Example(), "{\"KeyholeTransparency\": 100}").Frame[100, 150], new Color(0x30, 0x60, 0xc0)));
-    Assert.True(Picture.Near(Start.Run(Scenes.Example(), "{\"KeyholeTransparency\": 0}").Frame[100, 150], Wall));
+    Assert.True(Picture.Near(Start.Run(Scenes.Example(), "{\"KeyholeTransparency\": 0}").Frame[100, 150], Scenes.Wall));
   }
 
   [Fact]

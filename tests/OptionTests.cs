@@ -2,14 +2,13 @@ using System.Diagnostics;
 using System.IO;
 using System.Text.Json.Nodes;
 using System.Threading;
-using Microsoft.Xna.Framework;
 using Xunit;
 
 // Jobs 8 to 10: off, selecting behind scenery, and the options.
 public class OptionTests {
   // Whether anything is drawn over the pillar where it covers the hostile.
   internal static bool HostileDrawn(Picture frame) {
-    for (int y = 122; y < 182; y++) if (!Picture.Near(frame[324, y], new Color(0x90, 0x90, 0x90))) return true;
+    for (int y = 122; y < 182; y++) if (!Picture.Near(frame[324, y], Scenes.Pillar)) return true;
     return false;
   }
 

@@ -15,6 +15,10 @@ using UnderRailWorks;
 using Xunit;
 
 static class Scenes {
+  // Colours of the example scene.
+  public static readonly Color Wall = new Color(0x80, 0x80, 0x80), Pillar = new Color(0x90, 0x90, 0x90);
+  public static readonly Color Crate = new Color(0x80, 0x60, 0x40);
+
   // The example scene, to be changed by a test.
   public static JsonObject Example() {
     return JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "scene.json"))).AsObject();

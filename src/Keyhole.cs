@@ -662,6 +662,9 @@ static partial class Keyhole
     // The mask: the cover's silhouettes, laid down four times.
     Into(mask, circle);
     g.Clear(Color.Transparent);
+    // The silhouettes are kept inside the round, because the round drawn over the mask below
+    // weakens only the pixels it covers.
+    g.ScissorRectangle = Rectangle.Intersect(part, all);
     WorldBatch(DepthStencilState.None);
     // Silhouettes are alpha-blended four times, so an edge alpha a builds up to 1 − (1 − a)^4. For
     // example, 0.5 becomes about 0.94, which makes the mask nearly solid.

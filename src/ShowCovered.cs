@@ -483,14 +483,14 @@ internal static class ShowCovered {
       GameBatch game = context.Batch;
       LayerShader outline = LayerShader.Find("Outline");
       Effect effect = outline.IsNull ? null : outline.Effect(context, view);
-      foreach (KeyValuePair<Layer, List<Layer>> work0 in work) {
-        CoveredEffect kind = EffectFor(work0.Key.Owner);
+      foreach (KeyValuePair<Layer, List<Layer>> figure in work) {
+        CoveredEffect kind = EffectFor(figure.Key.Owner);
         bool lines = kind == CoveredEffect.Lines;
         bool speckles = kind == CoveredEffect.Dither;
         // Fill, Lines and Dither paint the figure in one flat colour; the other effects draw it
         // through the outline shader.
         bool solid = lines || speckles || kind == CoveredEffect.Fill;
-        Rectangle area = PlacedOf(work0.Key);
+        Rectangle area = PlacedOf(figure.Key);
         // A step past the layer's bounds, which also covers its outline.
         area.Inflate(8, 8);
         // In pixels and cut to the screen; a figure wholly off screen is skipped.
@@ -501,12 +501,12 @@ internal static class ShowCovered {
         g.SetRenderTarget(Mask);
         Clear(batch, stencil);
         BeginWorld(view, context);
-        foreach (Layer part in work0.Value) Silhouette(context, part);
+        foreach (Layer part in figure.Value) Silhouette(context, part);
         EndWorld();
         // In debug, the first stencil is compared once against the world batch.
         if (CoveredSettings.KeyholeDebug && !maskMeasured) {
           maskMeasured = true;
-          MeasureMask(g, view, context, work0.Value, stencil);
+          MeasureMask(g, view, context, figure.Value, stencil);
         }
 
         // 2. The work target: the whole figure.
@@ -516,27 +516,25 @@ internal static class ShowCovered {
           // The body parts of the owner, recoloured in its outline colour.
           BeginWorld(view, context);
           foreach (Layer drawnLayer in drawn) {
-            if (drawnLayer.Owner != work0.Key.Owner || !drawnLayer.Drawable) continue;
+            if (drawnLayer.Owner != figure.Key.Owner || !drawnLayer.Drawable) continue;
             // Markers and shields are left out of the body.
             if (NotBody(IdOf(drawnLayer))) continue;
             Silhouette(context, drawnLayer);
           }
           EndWorld();
-          object colour; Microsoft.Xna.Framework.Color k;
-          object oc=work0.Key.ShaderParameter("OutlineColor");
-          colour=oc;
+          object parameter = figure.Key.ShaderParameter("OutlineColor");
           // The owner's outline colour when the parameter holds a Color, white otherwise.
-          k=colour is Microsoft.Xna.Framework.Color ? (Microsoft.Xna.Framework.Color)colour : Microsoft.Xna.Framework.Color.White;
-          // Drawing k over the stencil with Recolour turns each painted pixel into k scaled by its
-          // alpha; empty pixels stay empty.
+          Color colour = parameter is Color ? (Color)parameter : Color.White;
+          // Drawing the colour over the stencil with Recolour turns each painted pixel into the
+          // colour scaled by its alpha; empty pixels stay empty.
           BeginOwn(Recolour, SamplerState.PointClamp);
-          batch.Draw(White, stencil, k);
+          batch.Draw(White, stencil, colour);
           EndOwn();
         } else {
           // The layer as the game draws it, through the outline shader.
           BeginGame(game, SpriteSortMode.Immediate, RasterizerState.CullNone, effect);
-          outline.SetParameters(effect, work0.Key, view);
-          work0.Key.DrawAsGame(context, view);
+          outline.SetParameters(effect, figure.Key, view);
+          figure.Key.DrawAsGame(context, view);
           EndGame();
         }
         // 3. Everything outside the stencil goes.

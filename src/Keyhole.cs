@@ -204,7 +204,7 @@ static partial class Keyhole
     // first one standing in front of where a hole was last pass.
     if (split || !splitNext && !InFrontOfLastHole(layer)) return;
     // No split while a save screenshot is being captured.
-    if (UnderRailWorks.Interface.CapturingSaveScreenshot(G)) return;
+    if (Interface.CapturingSaveScreenshot(G)) return;
     // The split itself is made in Draw, where the layer's route is available.
     splitNow = true;
   }
@@ -326,14 +326,14 @@ static partial class Keyhole
     if (!capturePass && drawable && Targets.Count > 0 &&
         (open == null || open.Owner != layer.Owner) && layer.ShaderName == null)
     {
-      bool first = false, froze = false;
+      bool standing = false, standingKnown = false;
       foreach (Target t in Targets)
       {
         if (t == open || !t.HasBody || !t.Body.Intersects(placed)) continue;
         // Standing is worked out lazily, only once some target's body overlaps this layer. A layer
         // that does not stand stops the loop for every target.
-        if (!froze) { first = Standing(layer); froze = true; }
-        if (!first) break;
+        if (!standingKnown) { standing = Standing(layer); standingKnown = true; }
+        if (!standing) break;
         // The overlap threshold is MinOverlap. A target may be marked covered several times, and
         // the set keeps it once.
         if (OverBody(t, layer) >= MinOverlap) coveredNow.Add(Who(t.Owner));
@@ -398,7 +398,7 @@ static partial class Keyhole
     // On failure, end any batch left open and forget the drawing target.
     catch { try { if (batch != null) batch.End(); } catch {} try { passContext.EndBatch(); } catch {} intoTarget = null; throw; }
     finally { Dictionary<object, float> kept = strength; strength = strengthNow; strengthNow = kept; strengthNow.Clear();
-      List<LastHole> hb = lastHoles; lastHoles = holesNow; holesNow = hb; holesNow.Clear();
+      List<LastHole> keptHoles = lastHoles; lastHoles = holesNow; holesNow = keptHoles; holesNow.Clear();
       Reset(); }
   }
 
@@ -490,7 +490,7 @@ static partial class Keyhole
           cover.Add(d.Layer);
           // Only a cover layer that actually overlaps the body makes the hole fade in. Cover that
           // merely lies in the circle is still cut away while the hole shows.
-          if (blocked >= 1) any = true;
+          if (blocked >= MinOverlap) any = true;
         }
         else rest.Add(d);
 
@@ -524,10 +524,10 @@ static partial class Keyhole
       // Where this hole was, for the next pass.
       holesNow.Add(new LastHole { Circle = circle, Map = at });
 
-      // Cut1 reads holeAlpha to scale the round, so the whole hole fades with the target's
+      // CutHole reads holeAlpha to scale the round, so the whole hole fades with the target's
       // strength.
       holeAlpha = now;
-      Cut1(g, rest, cover, round, circle);
+      CutHole(g, rest, cover, round, circle);
 
       if (dump)
       {
@@ -544,7 +544,7 @@ static partial class Keyhole
       Holes.Add(round);
     }
 
-    // Cut1 leaves the front picture bound, so nothing is being drawn into a keyhole picture any
+    // CutHole leaves the front picture bound, so nothing is being drawn into a keyhole picture any
     // more.
     intoTarget = null;
   }
@@ -626,7 +626,7 @@ static partial class Keyhole
   /// <param name="cover">What is drawn over the target, in the order it was drawn.</param>
   /// <param name="rest">Everything else drawn in the circle since the split, in the order it was drawn.</param>
   /// <summary>Cuts one hole into the front picture and draws what is behind the cover into it.</summary>
-  static void Cut1(GraphicsDevice g, List<Drawn> rest, List<Layer> cover,
+  static void CutHole(GraphicsDevice g, List<Drawn> rest, List<Layer> cover,
     Rectangle round, Rectangle circle)
   {
     // Both pictures may be larger than the circle, and only the top-left circle-sized part is
@@ -721,7 +721,7 @@ static partial class Keyhole
     // otherwise the old picture is disposed and a new one is made.
     if (t != null && !t.IsDisposed && (atLeast ? t.Width >= w && t.Height >= h : t.Width == w && t.Height == h)) return t;
     if (t != null) t.Dispose();
-    // PreserveContents keeps a picture's pixels when another target is bound, which Cut1 needs
+    // PreserveContents keeps a picture's pixels when another target is bound, which CutHole needs
     // when it returns to behind.
     return new RenderTarget2D(g, w, h, false, SurfaceFormat.Color, DepthFormat.None, 0, RenderTargetUsage.PreserveContents);
   }
@@ -773,9 +773,9 @@ static partial class Keyhole
         // All four channels get the same value, so the colour is premultiplied by the weight.
         pixels[y * size + x] = new Color(weight, weight, weight, weight);
       }
-    Texture2D t2 = new Texture2D(g, size, size);
-    t2.SetData(pixels);
-    return t2;
+    Texture2D texture = new Texture2D(g, size, size);
+    texture.SetData(pixels);
+    return texture;
   }
 
   /// <summary>A layer set shown with the keyhole, and the body its layers make up.</summary>
@@ -786,7 +786,7 @@ static partial class Keyhole
     /// Only the body layers are kept here, for OverBody; layers whose id is marked as not a body
     /// are left out.
     /// </summary>
-    public readonly System.Collections.Generic.List<Layer> Bodies = new List<Layer>();
+    public readonly List<Layer> Bodies = new List<Layer>();
     public Rectangle Body; public bool HasBody;
 
     /// <summary>The index of the last layer drawn for this target.</summary>

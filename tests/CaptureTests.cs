@@ -4,7 +4,7 @@ using System.Text.Json.Nodes;
 using System.Threading;
 using Xunit;
 
-// Jobs 11 to 13: save screenshots, debugging and a failure.
+// Save screenshots, debugging and a failure.
 public class CaptureTests {
   [Fact]
   public void SaveScreenshotShowsThePlainScene() {

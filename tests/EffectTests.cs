@@ -3,7 +3,7 @@ using System.Text.Json.Nodes;
 using Microsoft.Xna.Framework;
 using Xunit;
 
-// Jobs 3 to 6: the covered part drawn in the outline colour, and the rules they rest on. The
+// The covered part drawn in the outline colour, and the rules it rests on. The
 // hostile's middle is covered by the pillar, Mira's feet by the crate.
 public class EffectTests {
   static readonly Color Red = new Color(0xff, 0x30, 0x30), Yellow = new Color(0xff, 0xd0, 0x40);

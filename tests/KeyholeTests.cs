@@ -2,7 +2,7 @@ using System.Text.Json.Nodes;
 using Microsoft.Xna.Framework;
 using Xunit;
 
-// Jobs 2 and 7: the keyhole, and the rules it rests on.
+// The keyhole, and the rules it rests on.
 public class KeyholeTests {
   // Bluer than the wall: the player shows through it.
   static bool SeesPlayer(Color c) { return c.B > c.R + 60; }

@@ -4,7 +4,7 @@ using System.Text.Json.Nodes;
 using System.Threading;
 using Xunit;
 
-// Jobs 8 to 10: off, selecting behind scenery, and the options.
+// Off, selecting behind scenery, and the options.
 public class OptionTests {
   // Whether anything is drawn over the pillar where it covers the hostile.
   internal static bool HostileDrawn(Picture frame) {

@@ -1,6 +1,6 @@
 using Xunit;
 
-// Job 1: the game loads the mod, which reads its options and says whether it is on.
+// The game loads the mod, which reads its options and says whether it is on.
 public class StartTests {
   [Fact]
   public void LoadSaysWhetherItIsOn() {
